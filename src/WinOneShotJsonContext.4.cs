@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+
+namespace WinOneShot;
+
+/// <summary>
+/// Source-generated JSON serializer context for AOT-safe, trimming-friendly serialization.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, AllowTrailingCommas = true)]
+[JsonSerializable(typeof(Root))]
+[JsonSerializable(typeof(DnsRoot))]
+[JsonSerializable(typeof(ApplicationRoot))]
+[JsonSerializable(typeof(FeatureRoot))]
+[JsonSerializable(typeof(AppxRoot))]
+[JsonSerializable(typeof(PresetRoot))]
+[JsonSerializable(typeof(CatalogTranslationRoot))]
+internal sealed partial class WinOneShotJsonContext : JsonSerializerContext;
