@@ -131,7 +131,7 @@ internal static partial class SupportRequest
             modifiedSince,
             new SupportLogCheckpointSnapshot(
                 new Dictionary<string, SupportLogCheckpoint>(),
-                Complete: true));
+                IsComplete: true));
 
     public static string ReadRecentLogs(
         string logDirectory,
@@ -223,7 +223,7 @@ internal static partial class SupportRequest
         var checkpoints = new Dictionary<string, SupportLogCheckpoint>(StringComparer.OrdinalIgnoreCase);
         if (!Directory.Exists(logDirectory))
         {
-            return new SupportLogCheckpointSnapshot(checkpoints, Complete: true);
+            return new SupportLogCheckpointSnapshot(checkpoints, IsComplete: true);
         }
 
         try
@@ -255,10 +255,10 @@ internal static partial class SupportRequest
         {
             // Any failure marks the whole snapshot incomplete, which later makes ReadRecentLogs
             // return nothing.
-            return new SupportLogCheckpointSnapshot(checkpoints, Complete: false);
+            return new SupportLogCheckpointSnapshot(checkpoints, IsComplete: false);
         }
 
-        return new SupportLogCheckpointSnapshot(checkpoints, Complete: true);
+        return new SupportLogCheckpointSnapshot(checkpoints, IsComplete: true);
     }
 
     public static void DeleteExpiredSessionLogs(
