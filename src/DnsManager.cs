@@ -41,12 +41,12 @@ internal static class DnsManager
         {
             var script = DnsChangeScript.Build(providerName, provider);
             log($"Applying DNS provider: {providerName}");
-            // The script runs without its own elevation; the caller is expected to already hold
-            // the rights needed for HKLM and adapter changes.
+            // The script is one transaction that rolls itself back, so a partial failure is a
+            // failure.
             return await InvokeScriptManager.InvokeScriptCancelableAsync(
                 script,
                 log,
-                runAsAdmin: false,
+                allowPartialFailure: false,
                 cancellationToken,
                 TransactionRollbackTimeout);
         }

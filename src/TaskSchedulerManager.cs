@@ -6,6 +6,16 @@ using System.Threading.Tasks;
 namespace WinOneShot
 {
     /// <summary>
+    /// How a disable request ended: Unchanged is a task that is missing or was already disabled.
+    /// </summary>
+    internal enum TaskDisableResult
+    {
+        Disabled,
+        Unchanged,
+        Failed
+    }
+
+    /// <summary>
     /// Helper class for managing Windows Task Scheduler tasks directly.
     /// </summary>
     internal static class TaskSchedulerManager
@@ -29,9 +39,10 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                // The second argument searches subfolders too, so a bare name can match a task
-                // anywhere in the library; the first match is used.
-                var task = ts.FindTask(taskName, true);
+                // FindTask matches names only, so a path is looked up as a path; the second argument
+                // searches subfolders too, so a bare name can match a task anywhere in the library
+                // and the first match is used.
+                var task = taskName.Contains('\\') ? ts.GetTask(taskName) : ts.FindTask(taskName, true);
                 // A missing task is treated as nothing to do, not as an error, unlike EnableTask
                 // where it fails.
                 if (task == null)
@@ -69,7 +80,7 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                var task = ts.FindTask(taskName, true);
+                var task = taskName.Contains('\\') ? ts.GetTask(taskName) : ts.FindTask(taskName, true);
                 if (task == null)
                 {
                     log($"Task '{taskName}' is not installed and cannot be enabled.");
@@ -102,9 +113,11 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                // The path is used as a regular expression, so characters such as backslash or dot
-                // must be escaped by the caller; an invalid pattern throws and returns false.
-                var tasks = ts.FindAllTasks(new Regex(taskPath), true);
+                // The path is used as a regular expression over each task's path (the Regex overload
+                // of FindAllTasks matches names only), so characters such as backslash or dot must
+                // be escaped by the caller; an invalid pattern throws and returns false.
+                var pattern = new Regex(taskPath);
+                var tasks = ts.FindAllTasks(task => pattern.IsMatch(task.Path), true);
                 int disabledCount = 0;
                 foreach (var task in tasks)
                 {
@@ -140,7 +153,8 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                var tasks = ts.FindAllTasks(new Regex(taskPath), true);
+                var pattern = new Regex(taskPath);
+                var tasks = ts.FindAllTasks(task => pattern.IsMatch(task.Path), true);
                 int enabledCount = 0;
                 foreach (var task in tasks)
                 {
