@@ -520,7 +520,7 @@ namespace WinOneShot.Views
                 else
                 {
                     await ConfigAssetCache.InvalidateVersionDiscoveryAsync();
-                    ConfigVersionResolution resolution = await ConfigAssetCache.ResolveSelectedWinutilVersionAsync();
+                    WinutilSourceResolution resolution = await ConfigAssetCache.ResolveSelectedWinutilVersionAsync();
                     catalogsPrefetched = resolution.CatalogsPrefetched;
                 }
                 // Connectivity may have dropped again while the awaits ran. Cached catalogs are
