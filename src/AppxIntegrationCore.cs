@@ -241,3 +241,42 @@ internal sealed class AppxPackageRemoval(
         }
     }
 }
+
+/// <summary>
+/// The package deployment calls AppxPackageRemoval needs, so that its rules run against any
+/// deployment; MSStore hands it the Windows one.
+/// </summary>
+internal interface IAppxPackageDeployment
+{
+    /// <summary>Every user's installed packages.</summary>
+    IEnumerable<AppxPackageIdentity> FindPackages();
+
+    Task<AppxDeploymentAttempt> RemoveForAllUsersAsync(string packageFullName);
+
+    Task<AppxDeploymentAttempt> RemoveForCurrentUserAsync(string packageFullName);
+
+    /// <summary>Keeps the package from being installed for new users.</summary>
+    Task<AppxDeploymentAttempt> DeprovisionForAllUsersAsync(string packageFamilyName);
+}
+
+internal enum AppxRestoreState
+{
+    Installed,
+    Missing,
+    Unavailable
+}
+
+/// <summary>
+/// One appx catalog entry as the restore window shows it; StoreId is empty when the app cannot be
+/// reinstalled from the Store.
+/// </summary>
+internal sealed record AppxRestorePackage(
+    string DisplayName,
+    string Category,
+    string PackageId,
+    string Description,
+    string StoreId,
+    AppxRestoreState State,
+    string? UnavailableReason = null);
+
+internal sealed record AppxRestoreResult(bool Succeeded, string? Error = null);
