@@ -44,21 +44,44 @@ internal static class LocalizationService
     }
 
     /// <summary>
+    /// Every key starting with the prefix in the strings of the current UI culture, its parents and
+    /// English.
+    /// </summary>
+    internal static IEnumerable<string> GetKeys(string prefix)
+    {
+        return GetCultureNames()
+            .SelectMany(name => Load(name)?.Keys ?? [])
+            .Where(key => key.StartsWith(prefix, StringComparison.Ordinal))
+            .Distinct(StringComparer.Ordinal)
+            .ToArray();
+    }
+
+    /// <summary>
     /// The current UI culture, then its parents ("pt-BR", then "pt"), then English.
     /// </summary>
     private static string? Find(string key)
     {
-        for (CultureInfo culture = CultureInfo.CurrentUICulture;
-            !string.IsNullOrEmpty(culture.Name);
-            culture = culture.Parent)
+        foreach (string cultureName in GetCultureNames())
         {
-            if (Load(culture.Name)?.TryGetValue(key, out string? text) == true)
+            if (Load(cultureName)?.TryGetValue(key, out string? text) == true)
             {
                 return text;
             }
         }
 
-        return Load(FallbackCultureName)?.TryGetValue(key, out string? fallback) == true ? fallback : null;
+        return null;
+    }
+
+    private static IEnumerable<string> GetCultureNames()
+    {
+        for (CultureInfo culture = CultureInfo.CurrentUICulture;
+            !string.IsNullOrEmpty(culture.Name);
+            culture = culture.Parent)
+        {
+            yield return culture.Name;
+        }
+
+        yield return FallbackCultureName;
     }
 
     private static IReadOnlyDictionary<string, string>? Load(string cultureName)

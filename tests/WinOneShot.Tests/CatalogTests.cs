@@ -97,4 +97,17 @@ public class CatalogTests
         Assert.False(definitions.ContainsKey("WPFTweaksNothing"));
         Assert.False(definitions.ContainsKey("WPFchangedns"));
     }
+
+    [Fact]
+    public void OnlyButtonsThatNameAPanelAreLegacyPanels()
+    {
+        var features = ConfigJsonParser.ParseFeatures(Sample("feature.json"));
+
+        Assert.True(LegacyPanelLauncher.IsLegacyPanel(features["WPFPanelControl"]));
+        Assert.True(LegacyPanelLauncher.IsLegacyPanel(features["WPFPanelPrinter"]));
+        Assert.True(LegacyPanelLauncher.IsLegacyPanel(features["WPFPanelRestore"]));
+        Assert.False(LegacyPanelLauncher.IsLegacyPanel(features["WPFFixesNetwork"]));
+        Assert.False(LegacyPanelLauncher.IsLegacyPanel(features["WPFFixesUpdate"]));
+        Assert.False(LegacyPanelLauncher.IsLegacyPanel(features["WPFFeaturesSandbox"]));
+    }
 }
