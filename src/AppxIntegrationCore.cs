@@ -280,3 +280,38 @@ internal sealed record AppxRestorePackage(
     string? UnavailableReason = null);
 
 internal sealed record AppxRestoreResult(bool Succeeded, string? Error = null);
+
+internal static class AppxRestoreCatalog
+{
+    /// <summary>
+    /// One row per catalog entry with a package pattern, in FindInstalled's order: Installed when
+    /// an installed package matches the pattern, else Missing when the Store can reinstall it, else
+    /// Unavailable.
+    /// </summary>
+    public static IReadOnlyList<AppxRestorePackage> CreatePackages(
+        AppxRoot catalog,
+        IEnumerable<InstalledAppxPackage> installedPackages)
+    {
+        var packages = installedPackages.ToArray();
+        return [.. catalog
+            .Where(entry => !string.IsNullOrWhiteSpace(entry.Value.PackageId))
+            .OrderBy(entry => entry.Value.Category, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(entry => entry.Value.Content, StringComparer.OrdinalIgnoreCase)
+            .Select(entry =>
+            {
+                var definition = entry.Value;
+                var storeId = definition.StoreId.Trim();
+                var state = packages.Any(package => AppxDebloatCatalog.MatchesPackageName(package.Name, definition.PackageId))
+                    ? AppxRestoreState.Installed
+                    : storeId.Length > 0 ? AppxRestoreState.Missing : AppxRestoreState.Unavailable;
+                return new AppxRestorePackage(
+                    string.IsNullOrWhiteSpace(definition.DisplayContent) ? definition.PackageId : definition.DisplayContent,
+                    definition.DisplayCategory,
+                    definition.PackageId,
+                    definition.DisplayDescription,
+                    storeId,
+                    state,
+                    state == AppxRestoreState.Unavailable ? WinOneShot.Localization.LocalizationService.Get("AppxRestore.NoStoreId") : null);
+            })];
+    }
+}

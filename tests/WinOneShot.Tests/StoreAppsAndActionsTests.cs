@@ -60,6 +60,28 @@ public class StoreAppsAndActionsTests
     }
 
     [Fact]
+    public void RestoreRowsAreInstalledMissingOrUnavailable()
+    {
+        var catalog = new AppxRoot
+        {
+            ["feedback"] = new() { Content = "Feedback Hub", Category = "Apps", PackageId = "Microsoft.WindowsFeedbackHub", StoreId = "9NBLGGH4R32N" },
+            ["gethelp"] = new() { Content = "Get Help", Category = "Apps", PackageId = "Microsoft.GetHelp", StoreId = " 9PKDZBMV1H3T " },
+            ["solitaire"] = new() { Content = "Solitaire", Category = "Games", PackageId = "Microsoft.*Solitaire*", StoreId = "" },
+            ["nopattern"] = new() { Content = "No pattern", Category = "Apps", PackageId = " " }
+        };
+
+        var rows = AppxRestoreCatalog.CreatePackages(catalog, [new("Microsoft.WindowsFeedbackHub", "Microsoft.WindowsFeedbackHub_1_x64")]);
+
+        Assert.Equal(new[] { "Feedback Hub", "Get Help", "Solitaire" }, rows.Select(row => row.DisplayName));
+        Assert.Equal(
+            new[] { AppxRestoreState.Installed, AppxRestoreState.Missing, AppxRestoreState.Unavailable },
+            rows.Select(row => row.State));
+        Assert.Equal("9PKDZBMV1H3T", rows[1].StoreId);
+        Assert.Null(rows[1].UnavailableReason);
+        Assert.False(string.IsNullOrWhiteSpace(rows[2].UnavailableReason));
+    }
+
+    [Fact]
     public void PowerPlanStateSurvivesARoundTripAndADamagedFileIsRefused()
     {
         string path = Path.Combine(Path.GetTempPath(), $"winoneshot-power-{Guid.NewGuid():N}", "state.json");
