@@ -103,4 +103,50 @@ internal static class Win11CreatorLogic
     {
         return exitCode is >= 0 and <= 7;
     }
+
+    /// <summary>
+    /// Reads the editions from "dism /English /Get-WimInfo" output: each "Index : n" line starts
+    /// one, followed by its "Name : ..." and, when DISM was asked about one index, its
+    /// "Architecture : ..." (empty otherwise).
+    /// </summary>
+    internal static IReadOnlyList<WindowsImageEdition> ParseDismEditions(string output)
+    {
+        var editions = new List<WindowsImageEdition>();
+        foreach (var line in output.Split('\n'))
+        {
+            var separator = line.IndexOf(" : ", StringComparison.Ordinal);
+            if (separator < 0)
+            {
+                continue;
+            }
+
+            var key = line[..separator].Trim();
+            var value = line[(separator + 3)..].Trim();
+            if (key == "Index" && int.TryParse(value, out var index))
+            {
+                editions.Add(new WindowsImageEdition(index, string.Empty, string.Empty));
+            }
+            else if (editions.Count > 0 && key == "Name")
+            {
+                editions[^1] = editions[^1] with { ImageName = value };
+            }
+            else if (editions.Count > 0 && key == "Architecture")
+            {
+                editions[^1] = editions[^1] with { Architecture = value };
+            }
+        }
+
+        return editions;
+    }
+
+    /// <summary>
+    /// The sources\ei.cfg that makes setup install the given EditionID without asking; Enterprise
+    /// and Education are volume-licensed editions, the others retail.
+    /// </summary>
+    internal static string BuildEditionConfiguration(string editionId)
+    {
+        var isVolume = editionId.StartsWith("Enterprise", StringComparison.Ordinal)
+            || editionId.StartsWith("Education", StringComparison.Ordinal);
+        return $"[EditionID]\r\n{editionId}\r\n[Channel]\r\n{(isVolume ? "Volume" : "Retail")}\r\n[VL]\r\n{(isVolume ? 1 : 0)}\r\n";
+    }
 }

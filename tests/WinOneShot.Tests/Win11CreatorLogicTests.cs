@@ -45,4 +45,47 @@ public class Win11CreatorLogicTests
         Assert.False(Win11CreatorLogic.IsSuccessfulRobocopyExitCode(8));
         Assert.False(Win11CreatorLogic.IsSuccessfulRobocopyExitCode(-1));
     }
+
+    [Fact]
+    public void EditionsAreReadFromDismOutput()
+    {
+        const string summary = """
+
+            Deployment Image Servicing and Management tool
+            Version: 10.0.26100.1
+
+            Details for image : E:\sources\install.wim
+
+            Index : 1
+            Name : Windows 11 Home
+            Description : Windows 11 Home
+            Size : 18,722,359,134 bytes
+
+            Index : 6
+            Name : Windows 11 Pro
+            Description : Windows 11 Pro
+            Size : 18,986,214,470 bytes
+
+            The operation completed successfully.
+            """;
+        const string detail = "Details for image : E:\\sources\\install.wim\r\n\r\nIndex : 6\r\nName : Windows 11 Pro\r\n" +
+            "Size : 18,986,214,470 bytes\r\nWIM Bootable : No\r\nArchitecture : x64\r\nHal : <undefined>\r\n";
+
+        Assert.Equal(
+            new[] { new WindowsImageEdition(1, "Windows 11 Home", ""), new WindowsImageEdition(6, "Windows 11 Pro", "") },
+            Win11CreatorLogic.ParseDismEditions(summary));
+        Assert.Equal(new WindowsImageEdition(6, "Windows 11 Pro", "x64"), Assert.Single(Win11CreatorLogic.ParseDismEditions(detail)));
+        Assert.Empty(Win11CreatorLogic.ParseDismEditions("Error: 2\r\nThe system cannot find the file specified."));
+    }
+
+    [Fact]
+    public void EditionConfigurationNamesTheEditionAndItsChannel()
+    {
+        Assert.Equal(
+            "[EditionID]\r\nProfessional\r\n[Channel]\r\nRetail\r\n[VL]\r\n0\r\n",
+            Win11CreatorLogic.BuildEditionConfiguration(Win11CreatorLogic.GetEditionId("Windows 11 Pro")));
+        Assert.Equal(
+            "[EditionID]\r\nEnterprise\r\n[Channel]\r\nVolume\r\n[VL]\r\n1\r\n",
+            Win11CreatorLogic.BuildEditionConfiguration("Enterprise"));
+    }
 }
