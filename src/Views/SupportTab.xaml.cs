@@ -29,6 +29,7 @@ public sealed partial class SupportTab : UserControl
     {
         InitializeComponent();
         WinOneShot.Localization.XamlLocalization.Apply(this);
+        TitleText.Text = LocalizationService.Get("Support.Title");
         BackButton.Click += (_, _) => BackRequested?.Invoke(this, EventArgs.Empty);
         PrepareReportButton.Click += async (_, _) => await PrepareReportAsync();
         EmailButton.Click += async (_, _) => await ComposeEmailAsync();
@@ -82,6 +83,10 @@ public sealed partial class SupportTab : UserControl
                 var session = string.IsNullOrWhiteSpace(sessionLog)
                     ? string.Empty
                     : "--- Current app session ---" + Environment.NewLine + sessionLog;
+                // This session's log files follow, read from where they stood when it started.
+                session = string.Join(Environment.NewLine, new[] { session, SupportRequest.ReadRecentLogs(FileLog.LogDirectory,
+                    CurrentSessionLog.StartedAtUtc, CurrentSessionLog.PersistentLogStartCheckpoints,
+                    CurrentSessionLog.PersistentLogFileToken) }.Where(part => part.Length > 0));
                 return SupportRequest.BuildReport(
                     description,
                     reproductionSteps,
@@ -136,9 +141,9 @@ public sealed partial class SupportTab : UserControl
         {
             var message = new Windows.ApplicationModel.Email.EmailMessage
             {
-                Subject = "WinOneShot support request",
+                Subject = SupportRequest.EmailSubject,
                 Body = reviewedReport,
-                To = { new Windows.ApplicationModel.Email.EmailRecipient("support@winoneshot.example") },
+                To = { new Windows.ApplicationModel.Email.EmailRecipient(SupportRequest.Recipient) },
             };
 
             await Windows.ApplicationModel.Email.EmailManager.ShowComposeNewEmailAsync(message);

@@ -21,15 +21,20 @@ public class FileLogTests : IDisposable
     [Fact]
     public void LinesGoToThisSessionsFileAndIntoTheSupportReport()
     {
-        DateTimeOffset startedAt = DateTimeOffset.UtcNow.AddMinutes(-1);
-        var checkpoints = SupportRequest.CaptureLogStartCheckpoints(directory, FileLog.SessionFileToken);
+        // As at start: the session's files are checkpointed, then written during the run; the
+        // support page reads them back through what CurrentSessionLog recorded.
+        File.WriteAllText(Path.Combine(directory, "winoneshot_ui.session-1-20200101000000.log"), "an earlier run\n");
+        CurrentSessionLog.Initialize(FileLog.LogDirectory, FileLog.SessionFileToken);
 
         Assert.True(FileLog.TryAppend("winoneshot_ui.log", "Loading a section failed."));
         Assert.True(FileLog.TryAppend("winoneshot_changes.log", "[2026-12-14 10:00:00] [Tweaks] Applied", false, true));
+        string logs = SupportRequest.ReadRecentLogs(FileLog.LogDirectory, CurrentSessionLog.StartedAtUtc,
+            CurrentSessionLog.PersistentLogStartCheckpoints, CurrentSessionLog.PersistentLogFileToken);
 
         string file = Assert.Single(Directory.GetFiles(directory, "winoneshot_changes.*.log"));
         Assert.Equal("[2026-12-14 10:00:00] [Tweaks] Applied" + Environment.NewLine, File.ReadAllText(file));
-        Assert.Contains("Loading a section failed.", SupportRequest.ReadRecentLogs(directory, startedAt, checkpoints, FileLog.SessionFileToken));
+        Assert.Contains("Loading a section failed.", logs);
+        Assert.DoesNotContain("an earlier run", logs);
     }
 
     [Fact]
