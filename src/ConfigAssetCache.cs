@@ -58,7 +58,9 @@ internal static class ConfigAssetCache
     /// </summary>
     public static async Task<string> LoadTextAsync(string fileName, Action<string> log, Encoding? encoding = null)
     {
-        string? source = GetLocallySelectedWinutilVersion();
+        // On the first start nothing is chosen or known yet: the newest stable release is found
+        // (and its catalogs fetched) first.
+        string? source = GetLocallySelectedWinutilVersion() ?? await GetSelectedWinutilVersionAsync();
         if (source is not null)
         {
             try

@@ -232,37 +232,33 @@ internal sealed class UltimatePerformanceManager
     private static Guid GetActiveScheme()
     {
         uint error = PowerGetActiveScheme(IntPtr.Zero, out IntPtr scheme);
-        if (error != 0)
-        {
-            throw new InvalidOperationException($"PowerGetActiveScheme failed with error {error}.");
-        }
-
-        try
-        {
-            return Marshal.PtrToStructure<Guid>(scheme);
-        }
-        finally
-        {
-            LocalFree(scheme);
-        }
+        return TakeGuid(error, scheme, nameof(PowerGetActiveScheme));
     }
 
     private static Guid DuplicateScheme(Guid source)
     {
         IntPtr created = IntPtr.Zero;
         uint error = PowerDuplicateScheme(IntPtr.Zero, in source, ref created);
+        return TakeGuid(error, created, nameof(PowerDuplicateScheme));
+    }
+
+    /// <summary>
+    /// The power functions hand back a GUID the caller must free with LocalFree.
+    /// </summary>
+    private static Guid TakeGuid(uint error, IntPtr guid, string function)
+    {
         if (error != 0)
         {
-            throw new InvalidOperationException($"PowerDuplicateScheme failed with error {error}.");
+            throw new InvalidOperationException($"{function} failed with error {error}.");
         }
 
         try
         {
-            return Marshal.PtrToStructure<Guid>(created);
+            return Marshal.PtrToStructure<Guid>(guid);
         }
         finally
         {
-            LocalFree(created);
+            LocalFree(guid);
         }
     }
 

@@ -92,6 +92,19 @@ public class ConfigAssetCacheTests : IDisposable
         Assert.Contains("new", await ConfigAssetCache.LoadLocalTextAsync("preset.json", log.Add));
     }
 
+    [Fact]
+    public async Task TheFirstLoadFindsTheNewestReleaseBeforeDownloading()
+    {
+        network.Answer(ReleasesUrl, Release("26.09.02", "2026-09-02"));
+        AnswerAll("26.09.02", "first");
+
+        string text = await ConfigAssetCache.LoadTextAsync("tweaks.json", log.Add);
+
+        Assert.Contains("first", text);
+        Assert.Equal("26.09.02", ConfigAssetCache.GetLocallySelectedWinutilVersion());
+        Assert.Equal("26.09.02", ConfigAssetCache.GetCachedVersion("appx.json", "26.09.02"));
+    }
+
     private static string ConfigUrl(string tag, string fileName) => WinUtilReleaseCatalog.BuildConfigUrl(tag, fileName);
 
     private static string Release(string tag, string date) =>
