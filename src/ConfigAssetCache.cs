@@ -285,11 +285,7 @@ internal static class ConfigAssetCache
             }
 
             // Each page is ordered on its own; the whole list follows the same rules.
-            discoveredReleases = releases
-                .DistinctBy(release => release.Tag, StringComparer.Ordinal)
-                .OrderByDescending(release => release.PublishedAt)
-                .ThenByDescending(release => release.Tag, StringComparer.Ordinal)
-                .ToArray();
+            discoveredReleases = WinUtilReleaseCatalog.Order(releases);
             return discoveredReleases;
         }
         finally

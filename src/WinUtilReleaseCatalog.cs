@@ -56,6 +56,14 @@ internal static partial class WinUtilReleaseCatalog
             versions.Add(new WinUtilReleaseVersion(tag, publishedAt));
         }
 
+        return Order(versions);
+    }
+
+    /// <summary>
+    /// The order of the release list, for one page or for several pages together.
+    /// </summary>
+    internal static IReadOnlyList<WinUtilReleaseVersion> Order(IEnumerable<WinUtilReleaseVersion> versions)
+    {
         // Duplicate tags keep the first occurrence in the response; releases with a missing or
         // unparseable date keep MinValue and sort last, with ties broken by tag, newest first.
         return versions
