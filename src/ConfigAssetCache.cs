@@ -109,17 +109,17 @@ internal static class ConfigAssetCache
                 .ToArray());
         }
 
-        var failures = new List<ConfigAssetRefreshFailure>();
-        foreach (string fileName in CatalogFileNames)
+        var (downloads, failures) = await DownloadAllAsync(source, log);
+        foreach (var (fileName, content) in downloads)
         {
             try
             {
-                WriteCachedFile(source, fileName, await DownloadCatalogAsync(source, fileName));
+                WriteCachedFile(source, fileName, content);
                 log($"Downloaded {fileName} ({source}).");
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
-                log($"Could not download {fileName} ({source}): {exception.Message}");
+                log($"Could not cache {fileName} ({source}): {exception.Message}");
                 failures.Add(new ConfigAssetRefreshFailure(fileName, exception.Message));
             }
         }
@@ -138,21 +138,7 @@ internal static class ConfigAssetCache
             throw new ArgumentException(LocalizationService.Get("Catalog.InvalidSource", source), nameof(source));
         }
 
-        var downloads = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-        var failures = new List<ConfigAssetRefreshFailure>();
-        foreach (string fileName in CatalogFileNames)
-        {
-            try
-            {
-                downloads[fileName] = await DownloadCatalogAsync(source, fileName);
-            }
-            catch (Exception exception)
-            {
-                log($"Could not download {fileName} ({source}): {exception.Message}");
-                failures.Add(new ConfigAssetRefreshFailure(fileName, exception.Message));
-            }
-        }
-
+        var (downloads, failures) = await DownloadAllAsync(source, log);
         if (failures.Count > 0)
         {
             return new ConfigRefreshResult(failures);
@@ -325,6 +311,32 @@ internal static class ConfigAssetCache
         // GitHub refuses API requests without a User-Agent.
         client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("WinOneShot", "1.0"));
         return client;
+    }
+
+    /// <summary>
+    /// Every catalog file of the release that downloaded and checked, and one failure for each
+    /// that did not; nothing is cached here.
+    /// </summary>
+    private static async Task<(Dictionary<string, byte[]> Downloads, List<ConfigAssetRefreshFailure> Failures)> DownloadAllAsync(
+        string source,
+        Action<string> log)
+    {
+        var downloads = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        var failures = new List<ConfigAssetRefreshFailure>();
+        foreach (string fileName in CatalogFileNames)
+        {
+            try
+            {
+                downloads[fileName] = await DownloadCatalogAsync(source, fileName);
+            }
+            catch (Exception exception)
+            {
+                log($"Could not download {fileName} ({source}): {exception.Message}");
+                failures.Add(new ConfigAssetRefreshFailure(fileName, exception.Message));
+            }
+        }
+
+        return (downloads, failures);
     }
 
     /// <summary>
