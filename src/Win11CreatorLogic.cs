@@ -106,8 +106,7 @@ internal static class Win11CreatorLogic
 
     /// <summary>
     /// Reads the editions from "dism /English /Get-WimInfo" output: each "Index : n" line starts
-    /// one, followed by its "Name : ..." and, when DISM was asked about one index, its
-    /// "Architecture : ..." (empty otherwise).
+    /// one, followed by its "Name : ...".
     /// </summary>
     internal static IReadOnlyList<WindowsImageEdition> ParseDismEditions(string output)
     {
@@ -129,10 +128,6 @@ internal static class Win11CreatorLogic
             else if (editions.Count > 0 && key == "Name")
             {
                 editions[^1] = editions[^1] with { ImageName = value };
-            }
-            else if (editions.Count > 0 && key == "Architecture")
-            {
-                editions[^1] = editions[^1] with { Architecture = value };
             }
         }
 

@@ -33,7 +33,7 @@ public sealed partial class AppxRestoreWindow : Window
 
         RestoreButton.Click += async (_, _) => await RestoreSelectedAsync();
         RefreshButton.Click += async (_, _) => await RefreshAsync();
-        CloseButton.Click += (_, _) => Close();
+        CloseButton.Click += async (_, _) => await CloseAfterConfirmationAsync();
         AppWindow.Closing += OnClosing;
         Closed += (_, _) => restoreCancellation?.Cancel();
         _ = RefreshAsync();
@@ -102,7 +102,11 @@ public sealed partial class AppxRestoreWindow : Window
         var selected = items.Where(item => item.IsChecked).ToArray();
         if (isBusy || selected.Length == 0)
         {
-            StatusText.Text = selected.Length == 0 ? LocalizationService.Get("AppxRestore.NothingSelected") : StatusText.Text;
+            if (selected.Length == 0)
+            {
+                StatusText.Text = LocalizationService.Get("AppxRestore.NothingSelected");
+            }
+
             return;
         }
 
@@ -147,9 +151,10 @@ public sealed partial class AppxRestoreWindow : Window
     }
 
     /// <summary>
-    /// Closing while a restore runs asks first; the main window's shutdown does not.
+    /// The title bar's close; Window.Close() does not raise AppWindow.Closing, so the window's own
+    /// Close button asks through the same method.
     /// </summary>
-    private async void OnClosing(AppWindow sender, AppWindowClosingEventArgs args)
+    private void OnClosing(AppWindow sender, AppWindowClosingEventArgs args)
     {
         if (closeConfirmed || restoreCancellation is null)
         {
@@ -157,6 +162,20 @@ public sealed partial class AppxRestoreWindow : Window
         }
 
         args.Cancel = true;
+        _ = CloseAfterConfirmationAsync();
+    }
+
+    /// <summary>
+    /// Closing while a restore runs asks first; the main window's shutdown does not.
+    /// </summary>
+    private async Task CloseAfterConfirmationAsync()
+    {
+        if (restoreCancellation is null)
+        {
+            CloseForShutdown();
+            return;
+        }
+
         var dialog = new ContentDialog
         {
             XamlRoot = RootGrid.XamlRoot,

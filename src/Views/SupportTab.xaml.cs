@@ -84,9 +84,18 @@ public sealed partial class SupportTab : UserControl
                     ? string.Empty
                     : "--- Current app session ---" + Environment.NewLine + sessionLog;
                 // This session's log files follow, read from where they stood when it started.
-                session = string.Join(Environment.NewLine, new[] { session, SupportRequest.ReadRecentLogs(FileLog.LogDirectory,
-                    CurrentSessionLog.StartedAtUtc, CurrentSessionLog.PersistentLogStartCheckpoints,
-                    CurrentSessionLog.PersistentLogFileToken) }.Where(part => part.Length > 0));
+                var sessionLogFiles = SupportRequest.ReadRecentLogs(
+                    FileLog.LogDirectory,
+                    CurrentSessionLog.StartedAtUtc,
+                    CurrentSessionLog.PersistentLogStartCheckpoints,
+                    CurrentSessionLog.PersistentLogFileToken);
+                if (sessionLogFiles.Length > 0)
+                {
+                    session = session.Length == 0
+                        ? sessionLogFiles
+                        : session + Environment.NewLine + sessionLogFiles;
+                }
+
                 return SupportRequest.BuildReport(
                     description,
                     reproductionSteps,

@@ -68,13 +68,10 @@ public class Win11CreatorLogicTests
 
             The operation completed successfully.
             """;
-        const string detail = "Details for image : E:\\sources\\install.wim\r\n\r\nIndex : 6\r\nName : Windows 11 Pro\r\n" +
-            "Size : 18,986,214,470 bytes\r\nWIM Bootable : No\r\nArchitecture : x64\r\nHal : <undefined>\r\n";
 
         Assert.Equal(
             new[] { new WindowsImageEdition(1, "Windows 11 Home", ""), new WindowsImageEdition(6, "Windows 11 Pro", "") },
             Win11CreatorLogic.ParseDismEditions(summary));
-        Assert.Equal(new WindowsImageEdition(6, "Windows 11 Pro", "x64"), Assert.Single(Win11CreatorLogic.ParseDismEditions(detail)));
         Assert.Empty(Win11CreatorLogic.ParseDismEditions("Error: 2\r\nThe system cannot find the file specified."));
     }
 
