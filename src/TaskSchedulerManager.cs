@@ -39,10 +39,7 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                // FindTask matches names only, so a path is looked up as a path; the second argument
-                // searches subfolders too, so a bare name can match a task anywhere in the library
-                // and the first match is used.
-                var task = taskName.Contains('\\') ? ts.GetTask(taskName) : ts.FindTask(taskName, true);
+                var task = FindTask(ts, taskName);
                 // A missing task is treated as nothing to do, not as an error, unlike EnableTask
                 // where it fails.
                 if (task == null)
@@ -80,7 +77,7 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                var task = taskName.Contains('\\') ? ts.GetTask(taskName) : ts.FindTask(taskName, true);
+                var task = FindTask(ts, taskName);
                 if (task == null)
                 {
                     log($"Task '{taskName}' is not installed and cannot be enabled.");
@@ -113,11 +110,8 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                // The path is used as a regular expression over each task's path (the Regex overload
-                // of FindAllTasks matches names only), so characters such as backslash or dot must
-                // be escaped by the caller; an invalid pattern throws and returns false.
-                var pattern = new Regex(taskPath);
-                var tasks = ts.FindAllTasks(task => pattern.IsMatch(task.Path), true);
+                // An invalid pattern throws and returns false.
+                var tasks = FindTasksByPath(ts, taskPath);
                 int disabledCount = 0;
                 foreach (var task in tasks)
                 {
@@ -153,8 +147,7 @@ namespace WinOneShot
             try
             {
                 using TaskService ts = new TaskService();
-                var pattern = new Regex(taskPath);
-                var tasks = ts.FindAllTasks(task => pattern.IsMatch(task.Path), true);
+                var tasks = FindTasksByPath(ts, taskPath);
                 int enabledCount = 0;
                 foreach (var task in tasks)
                 {
@@ -178,6 +171,25 @@ namespace WinOneShot
                 log($"Error enabling tasks by path '{taskPath}': {ex.Message}");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// FindTask matches names only, so a path is looked up as a path; the second argument
+        /// searches subfolders too, so a bare name can match a task anywhere in the library and the
+        /// first match is used.
+        /// </summary>
+        private static Microsoft.Win32.TaskScheduler.Task? FindTask(TaskService ts, string taskName) =>
+            taskName.Contains('\\') ? ts.GetTask(taskName) : ts.FindTask(taskName, true);
+
+        /// <summary>
+        /// The path is used as a regular expression over each task's path (the Regex overload of
+        /// FindAllTasks matches names only), so characters such as backslash or dot must be escaped
+        /// by the caller.
+        /// </summary>
+        private static Microsoft.Win32.TaskScheduler.Task[] FindTasksByPath(TaskService ts, string taskPath)
+        {
+            var pattern = new Regex(taskPath);
+            return ts.FindAllTasks(task => pattern.IsMatch(task.Path), true);
         }
     }
 }
