@@ -32,19 +32,25 @@ internal static class AppxDebloatCatalog
     {
         var packages = installedPackages.ToArray();
 
-        // Entries without a pattern are dropped, and only entries matching at least one installed
-        // package are kept, sorted by category then content, ignoring case.
-        return [.. catalog
-            .Where(entry => !string.IsNullOrWhiteSpace(entry.Value.PackageId))
+        // Only entries matching at least one installed package are kept.
+        return [.. GetEntriesWithPattern(catalog)
             .Select(entry => new InstalledAppxDefinition(
                 entry.Key,
                 entry.Value,
                 packages.Count(package => MatchesPackageName(package.Name, entry.Value.PackageId!))
             ))
-            .Where(entry => entry.InstalledPackageCount > 0)
-            .OrderBy(entry => entry.Definition.Category, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(entry => entry.Definition.Content, StringComparer.OrdinalIgnoreCase)];
+            .Where(entry => entry.InstalledPackageCount > 0)];
     }
+
+    /// <summary>
+    /// Entries without a pattern are dropped, and the rest sorted by category then content,
+    /// ignoring case; the debloat list and the restore window show them in this order.
+    /// </summary>
+    internal static IEnumerable<KeyValuePair<string, AppxDefinition>> GetEntriesWithPattern(AppxRoot catalog) =>
+        catalog
+            .Where(entry => !string.IsNullOrWhiteSpace(entry.Value.PackageId))
+            .OrderBy(entry => entry.Value.Category, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(entry => entry.Value.Content, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Without '*' the pattern matches as a case-insensitive substring. With '*', the literal
@@ -284,19 +290,16 @@ internal sealed record AppxRestoreResult(bool Succeeded, string? Error = null);
 internal static class AppxRestoreCatalog
 {
     /// <summary>
-    /// One row per catalog entry with a package pattern, in FindInstalled's order: Installed when
-    /// an installed package matches the pattern, else Missing when the Store can reinstall it, else
-    /// Unavailable.
+    /// One row per catalog entry with a package pattern, in the debloat list's order: Installed
+    /// when an installed package matches the pattern, else Missing when the Store can reinstall it,
+    /// else Unavailable.
     /// </summary>
     public static IReadOnlyList<AppxRestorePackage> CreatePackages(
         AppxRoot catalog,
         IEnumerable<InstalledAppxPackage> installedPackages)
     {
         var packages = installedPackages.ToArray();
-        return [.. catalog
-            .Where(entry => !string.IsNullOrWhiteSpace(entry.Value.PackageId))
-            .OrderBy(entry => entry.Value.Category, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(entry => entry.Value.Content, StringComparer.OrdinalIgnoreCase)
+        return [.. AppxDebloatCatalog.GetEntriesWithPattern(catalog)
             .Select(entry =>
             {
                 var definition = entry.Value;
