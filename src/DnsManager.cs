@@ -1,5 +1,6 @@
 using System.Net;
 using System.Runtime.Versioning;
+using System.Text.RegularExpressions;
 
 namespace WinOneShot;
 
@@ -475,8 +476,10 @@ internal static class DnsChangeScript
     }
 
     /// <summary>
-    /// Doubles single quotes so each value stays inside its single-quoted PowerShell literal, for
-    /// example "a'b" becomes "a''b".
+    /// Doubles single quotes, including the typographic ones PowerShell also reads as quotes, so
+    /// each value stays inside its single-quoted PowerShell literal, for example "a'b" becomes
+    /// "a''b".
     /// </summary>
-    private static string Escape(string value) => value.Replace("'", "''", StringComparison.Ordinal);
+    private static string Escape(string value) =>
+        Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0");
 }

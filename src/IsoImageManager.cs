@@ -79,6 +79,8 @@ internal sealed class IsoImageManager
             Directory.CreateDirectory(outputDirectory);
         }
 
+        // A file already at the output path is not this call's to delete when export fails.
+        var outputExisted = File.Exists(outputPath);
         dynamic? imageManager = null;
         dynamic? biosOptions = null;
         dynamic? efiOptions = null;
@@ -127,9 +129,13 @@ internal sealed class IsoImageManager
         }
         catch
         {
-            // Runs for every failure after the boot-file checks, including a CreateNew failure on
-            // an existing file, so an output file that was already present is also deleted.
-            TryDeleteIncompleteOutput(outputPath);
+            // Runs for every failure after the boot-file checks; only an output file that this
+            // call created is deleted, so a CreateNew failure on an existing file keeps it.
+            if (!outputExisted)
+            {
+                TryDeleteIncompleteOutput(outputPath);
+            }
+
             throw;
         }
         finally

@@ -355,7 +355,7 @@ internal static partial class NativeScriptOperationPlanner
     {
         value = string.Empty;
         // With no -Type, a quoted value is a String, a bare value that parses as an int is a DWord
-        // (for example, 0), and anything else is a String. An unknown type name passes through
+        // (for example, 0 or 0x1), and anything else is a String. An unknown type name passes through
         // here and is rejected below.
         valueType = requestedType?.ToUpperInvariant() switch
         {
@@ -365,7 +365,7 @@ internal static partial class NativeScriptOperationPlanner
             "EXPANDSTRING" => "ExpandString",
             "MULTISTRING" => "MultiString",
             null when valueToken.WasQuoted => "String",
-            null when int.TryParse(valueToken.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _) => "DWord",
+            null when TryParseDWord(valueToken.Value, out _) => "DWord",
             null => "String",
             var unsupported => unsupported,
         };
@@ -375,7 +375,7 @@ internal static partial class NativeScriptOperationPlanner
 
         if (valueType.Equals("DWord", StringComparison.OrdinalIgnoreCase))
         {
-            if (!int.TryParse(valueToken.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int dword))
+            if (!TryParseDWord(valueToken.Value, out int dword))
                 return false;
             value = dword;
             valueType = "DWord";
@@ -399,6 +399,15 @@ internal static partial class NativeScriptOperationPlanner
         value = valueToken.Value;
         return true;
     }
+
+    /// <summary>
+    /// PowerShell reads a bare 0x-prefixed number as an int just as it does a decimal one, so
+    /// 0xFFFFFFFF is -1.
+    /// </summary>
+    private static bool TryParseDWord(string text, out int dword) =>
+        text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+            ? int.TryParse(text.AsSpan(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out dword)
+            : int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out dword);
 
     private static bool TryParseParameters(
         IReadOnlyList<CommandToken> tokens,

@@ -124,10 +124,11 @@ internal static class ServiceManager
         string currentStartupType = GetServiceStartupType(serviceName);
 
         // Delayed start shows as "Automatic" in WMI, so it only matches when the registry flag is
-        // also 1; a plain Automatic target does not check that the flag is clear.
+        // also 1, and a plain Automatic target only matches when the flag is not set.
         bool isAlreadyInDesiredState =
             // Standard case: current type matches desired type exactly
-            (startupType == currentStartupType && startupType != "AutomaticDelayedStart")
+            (startupType == currentStartupType && startupType != "AutomaticDelayedStart"
+            && (startupType != "Automatic" || !IsCurrentlyDelayedStart(serviceName, log)))
             ||
             // Special case for AutomaticDelayedStart: check if it's Automatic AND has delayed start set
             (startupType == "AutomaticDelayedStart"
@@ -143,9 +144,9 @@ internal static class ServiceManager
     }
 
     /// <summary>
-    /// Sets delayed auto-start configuration for a service
+    /// Sets or clears delayed auto-start configuration for a service
     /// </summary>
-    private static bool SetDelayedAutoStart(string serviceName, Action<string> log)
+    private static bool SetDelayedAutoStart(string serviceName, bool delayed, Action<string> log)
     {
         try
         {
@@ -159,8 +160,8 @@ internal static class ServiceManager
             }
 
             // The flag only takes effect together with the Automatic start mode that
-            // ChangeStartMode sets afterwards.
-            key.SetValue("DelayedAutostart", 1, Microsoft.Win32.RegistryValueKind.DWord);
+            // ChangeStartMode sets afterwards; ChangeStartMode itself leaves the flag as it is.
+            key.SetValue("DelayedAutostart", delayed ? 1 : 0, Microsoft.Win32.RegistryValueKind.DWord);
             return true;
         }
         catch (Exception ex)
@@ -195,6 +196,11 @@ internal static class ServiceManager
                 registryNeedsUpdate = true;
             }
         }
+        else if (startupType == "Automatic" && IsCurrentlyDelayedStart(serviceName, log))
+        {
+            // Plain Automatic clears a delay left from an earlier delayed start.
+            registryNeedsUpdate = true;
+        }
 
         inParameters["StartMode"] = targetStartMode;
 
@@ -204,7 +210,7 @@ internal static class ServiceManager
         // delayed flag set.
         if (registryNeedsUpdate)
         {
-            success = SetDelayedAutoStart(serviceName, log);
+            success = SetDelayedAutoStart(serviceName, isDelayedTarget, log);
         }
 
         return (inParameters, success);

@@ -281,15 +281,15 @@ namespace WinOneShot
                 return new RegistryValueSnapshot(false, null);
             }
 
-            // Only full hive names are matched here, so short hive prefixes without the colon,
-            // such as "HKLM", return "missing".
+            // Short hive prefixes without the colon, such as "HKLM", are matched as the write path
+            // accepts them.
             var hive = parts[0].ToUpperInvariant() switch
             {
-                "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
-                "HKEY_CURRENT_USER" => Registry.CurrentUser,
-                "HKEY_CLASSES_ROOT" => Registry.ClassesRoot,
-                "HKEY_USERS" => Registry.Users,
-                "HKEY_CURRENT_CONFIG" => Registry.CurrentConfig,
+                "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
+                "HKCU" or "HKEY_CURRENT_USER" => Registry.CurrentUser,
+                "HKCR" or "HKEY_CLASSES_ROOT" => Registry.ClassesRoot,
+                "HKU" or "HKEY_USERS" => Registry.Users,
+                "HKCC" or "HKEY_CURRENT_CONFIG" => Registry.CurrentConfig,
                 _ => null
             };
 

@@ -468,7 +468,7 @@ public sealed partial class ConfigTab
             continue;
         }
 
-        if (process.ExitCode == 3010)
+        if (process.ExitCode is 0 or 3010)
         {
           Log(LocalizationService.Get("Config.Log.Enabled", featureName));
         }

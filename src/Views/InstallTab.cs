@@ -418,7 +418,7 @@ public sealed partial class InstallTab : UserControl
         var groupedApplications = applicationCatalog
             .Where(pair =>
                 string.IsNullOrWhiteSpace(selectedCategory) ||
-                string.Equals(pair.Value.category, selectedCategory, StringComparison.OrdinalIgnoreCase))
+                string.Equals(string.IsNullOrWhiteSpace(pair.Value.category) ? "Other" : pair.Value.category, selectedCategory, StringComparison.OrdinalIgnoreCase))
             .Where(pair => !hasSearchText || MatchesSearch(pair.Key, pair.Value, normalizedSearchText))
             .GroupBy(pair => string.IsNullOrWhiteSpace(pair.Value.category) ? "Other" : pair.Value.category)
             .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)

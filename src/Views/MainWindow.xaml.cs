@@ -49,6 +49,8 @@ namespace WinOneShot.Views
             HelpNavigationButton.Click += OnSectionButtonClick;
             // Load content only after the Grid has loaded.
             RootGrid.Loaded += (_, _) => LoadContent("Applications");
+            // The display scale is known only once the Grid has loaded.
+            RootGrid.Loaded += (_, _) => UpdateTitleBarInsets();
             Closed += OnClosed;
             ConnectivityService.StatusChanged += OnConnectivityChanged;
             ConnectivityService.Start();
@@ -251,7 +253,8 @@ namespace WinOneShot.Views
 
         /// <summary>
         /// Caption buttons sit on the physical right in LTR and on the left in RTL, so the system
-        /// insets are mapped to leading and trailing before sizing the reserved columns.
+        /// insets are mapped to leading and trailing before sizing the reserved columns. The insets
+        /// are in physical pixels and are divided by the display scale to get column widths.
         /// </summary>
         private void UpdateTitleBarInsets()
         {
@@ -260,9 +263,10 @@ namespace WinOneShot.Views
                 return;
             }
 
+            double scale = RootGrid.XamlRoot?.RasterizationScale ?? 1;
             (double leading, double trailing) = TitleBarLayout.GetFlowRelativeInsets(
-                appWindow.TitleBar.LeftInset,
-                appWindow.TitleBar.RightInset,
+                appWindow.TitleBar.LeftInset / scale,
+                appWindow.TitleBar.RightInset / scale,
                 RootGrid.FlowDirection == FlowDirection.RightToLeft);
             LeadingInsetColumn.Width = new GridLength(leading);
             TrailingInsetColumn.Width = new GridLength(trailing);

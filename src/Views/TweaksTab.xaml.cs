@@ -2056,7 +2056,10 @@ namespace WinOneShot.Views
                                 registryWeight,
                                 (index / (double)tweaks.registry.Length) * 100);
 
-                            var success = RegistryManager.ChangeRegistryKey(regPath, setting.Name, setting.Value, setting.Type, Log);
+                            // "<RemoveEntry>" deletes the value, as the toggle path does.
+                            var success = setting.Value == "<RemoveEntry>"
+                                ? RegistryManager.DeleteRegistryValue(regPath, setting.Name, Log)
+                                : RegistryManager.ChangeRegistryKey(regPath, setting.Name, setting.Value, setting.Type, Log);
                             tweakWasSuccessful &= success;
                             // Without the override, local progress is index+1 over total, so the
                             // item is shown as done.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Security.Principal;
@@ -125,10 +126,11 @@ public sealed partial class UpdatesTab : UserControl
         }
         finally
         {
-            // Only the forced-refresh path re-enables the selector here; on first load
-            // PopulateWinutilVersionSelector has already set the enabled state.
+            // Only the forced-refresh path re-enables the selector here, and only when the live
+            // check also says online, since offline the list holds only the local choices; on
+            // first load PopulateWinutilVersionSelector has already set the enabled state.
             if (invalidateVersionDiscovery)
-                WinUtilVersionComboBox.IsEnabled = isOnline && WinUtilVersionComboBox.Items.Count > 0;
+                WinUtilVersionComboBox.IsEnabled = isOnline && ConnectivityService.IsOnline && WinUtilVersionComboBox.Items.Count > 0;
             winutilVersionSelectorLock.Release();
         }
 
@@ -508,6 +510,11 @@ public sealed partial class UpdatesTab : UserControl
             try
             {
                 Log("Starting security settings application...");
+                // The policies that Disable All writes are removed first, so updates run again
+                // with only the delays below.
+                RegistryManager.DeleteRegistryValue(@"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU", "NoAutoUpdate", Log);
+                RegistryManager.DeleteRegistryValue(@"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU", "AUOptions", Log);
+                RegistryManager.DeleteRegistryValue(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\DeliveryOptimization\Config", "DODownloadMode", Log);
                 // These values match the help card text, 365 days for feature updates and 4 for
                 // quality updates; change both together.
                 SetFeatureUpdateDelay(days: 365);
@@ -708,9 +715,20 @@ public sealed partial class UpdatesTab : UserControl
         }
     }
 
-    private void LoadStatusInfo()
+    /// <summary>
+    /// Runs after a settings button; a failed reload is logged and shown instead of being lost.
+    /// </summary>
+    private async void LoadStatusInfo()
     {
-        _ = LoadStatusInfoAsync();
+        try
+        {
+            await LoadStatusInfoAsync();
+        }
+        catch (Exception ex)
+        {
+            Log("Status reload failed: " + ex.Message);
+            UpdateConfigStatusText.Text = LocalizationService.Get("Common.Error", ex.Message);
+        }
     }
 
     private void UpdateCatalogVersionDisplay(string? version)
@@ -842,13 +860,14 @@ public sealed partial class UpdatesTab : UserControl
         {
             using var searcher = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_QuickFixEngineering");
-            // Entries with an empty or unparsable InstalledOn are dropped instead of failing, so
-            // one malformed entry does not hide the latest date.
+            // InstalledOn is stored month first whatever the culture, so it is parsed with the
+            // invariant culture. Entries with an empty or unparsable InstalledOn are dropped
+            // instead of failing, so one malformed entry does not hide the latest date.
             var dates = searcher.Get()
                 .Cast<ManagementObject>()
                 .Select(update => update["InstalledOn"]?.ToString())
                 .Where(value => !string.IsNullOrWhiteSpace(value))
-                .Select(value => DateTime.TryParse(value, out var date)
+                .Select(value => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
                     ? date
                     : DateTime.MinValue)
                 .Where(date => date != DateTime.MinValue)

@@ -13,6 +13,8 @@ public class ScriptPlanTests
             @"Set-ItemProperty -Path ""HKLM:\SOFTWARE\Policies\Microsoft\Windows\System"" -Name ""EnableActivityFeed"" -Value 0"));
         var text = Assert.Single(NativeScriptOperationPlanner.CreatePlan(
             @"New-ItemProperty -Path HKCU:\Software\Test -Name Flag -Value ""1"" -Force"));
+        var hex = Assert.Single(NativeScriptOperationPlanner.CreatePlan(
+            @"Set-ItemProperty -Path HKCU:\Software\Test -Name Mask -Value 0x10"));
 
         Assert.Equal(
             new NativeScriptOperation(NativeScriptOperationKind.SetRegistryValue, @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Windows\System", "EnableActivityFeed", 0, "DWord"),
@@ -20,6 +22,9 @@ public class ScriptPlanTests
         Assert.Equal(
             new NativeScriptOperation(NativeScriptOperationKind.SetRegistryValue, @"HKEY_CURRENT_USER\Software\Test", "Flag", "1", "String"),
             text.NativeOperation);
+        Assert.Equal(
+            new NativeScriptOperation(NativeScriptOperationKind.SetRegistryValue, @"HKEY_CURRENT_USER\Software\Test", "Mask", 16, "DWord"),
+            hex.NativeOperation);
     }
 
     [Fact]

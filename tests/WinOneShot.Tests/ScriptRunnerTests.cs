@@ -53,6 +53,9 @@ public class ScriptRunnerTests
         Assert.Empty(providerErrors);
         Assert.Contains("'8.8.4.4'", providerScript);
         Assert.Empty(dhcpErrors);
+        google.DohTemplate = "https://dns.example/o\u2019neil/dns-query";
+        Parser.ParseInput(DnsChangeScript.Build("Google", google), out _, out ParseError[] quotedErrors);
+        Assert.Empty(quotedErrors);
         Assert.Throws<ArgumentException>(() => DnsChangeScript.Build("Google", new DnsProviderDefinition
         {
             Primary = "8.8.8.8'; Remove-Item C:\\ -Recurse; '",

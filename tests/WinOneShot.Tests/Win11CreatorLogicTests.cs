@@ -38,6 +38,24 @@ public class Win11CreatorLogicTests
     }
 
     [Fact]
+    public async Task FailedIsoExportKeepsAFileThatWasAlreadyThere()
+    {
+        string media = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(media, "boot"));
+        Directory.CreateDirectory(Path.Combine(media, "efi", "microsoft", "boot"));
+        File.WriteAllText(Path.Combine(media, "boot", "etfsboot.com"), "bios");
+        File.WriteAllText(Path.Combine(media, "efi", "microsoft", "boot", "efisys.bin"), "efi");
+        string output = Path.Combine(media, "existing.iso");
+        File.WriteAllText(output, "keep");
+
+        await Assert.ThrowsAnyAsync<Exception>(() => new IsoImageManager().ExportWindowsInstallerAsync(
+            media, output, "WIN11", _ => { }, new Progress<Win11CreatorProgress>()));
+
+        Assert.Equal("keep", File.ReadAllText(output));
+        Directory.Delete(media, recursive: true);
+    }
+
+    [Fact]
     public void RobocopyFailsFromExitCodeEight()
     {
         Assert.True(Win11CreatorLogic.IsSuccessfulRobocopyExitCode(0));
