@@ -281,17 +281,9 @@ namespace WinOneShot
                 return new RegistryValueSnapshot(false, null);
             }
 
-            // Short hive prefixes without the colon, such as "HKLM", are matched as the write path
-            // accepts them.
-            var hive = parts[0].ToUpperInvariant() switch
-            {
-                "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
-                "HKCU" or "HKEY_CURRENT_USER" => Registry.CurrentUser,
-                "HKCR" or "HKEY_CLASSES_ROOT" => Registry.ClassesRoot,
-                "HKU" or "HKEY_USERS" => Registry.Users,
-                "HKCC" or "HKEY_CURRENT_CONFIG" => Registry.CurrentConfig,
-                _ => null
-            };
+            // The write path's hive lookup is used, so short hive prefixes without the colon, such
+            // as "HKLM", read back as they were written; an unknown hive reads as missing.
+            var hive = RegistryManager.ResolveHive(parts[0], _ => { });
 
             if (hive is null)
             {
@@ -499,7 +491,7 @@ namespace WinOneShot
         }
 
         [SupportedOSPlatform("windows")]
-        private static RegistryKey? ResolveHive(string hiveName, Action<string> log)
+        internal static RegistryKey? ResolveHive(string hiveName, Action<string> log)
         {
             // Accepts both short and full hive names, case-insensitively.
             return hiveName.ToUpperInvariant() switch
