@@ -15,6 +15,11 @@ using WinOneShot.Localization;
 
 namespace WinOneShot
 {
+    internal sealed class TweakScriptCleanupException : Exception
+    {
+        public TweakScriptCleanupException(string message) : base(message) { }
+    }
+
     internal static class InvokeScriptManager
     {
         private const int MaxCommandLineLength = 8000;

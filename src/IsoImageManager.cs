@@ -3,11 +3,6 @@ using System.Runtime.InteropServices.ComTypes;
 
 namespace WinOneShot;
 
-internal sealed class TweakScriptCleanupException : Exception
-{
-    public TweakScriptCleanupException(string message) : base(message) { }
-}
-
 internal sealed class IsoImageManager
 {
     // These are external IMAPI2 COM/shell enumeration values. Keeping them named prevents

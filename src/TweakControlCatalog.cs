@@ -5,7 +5,7 @@ using System.Linq;
 namespace WinOneShot
 {
     /// <summary>
-    /// How TweaksView presents one tweak.
+    /// How TweaksTab presents one tweak.
     /// </summary>
     internal enum TweakControlKind
     {
