@@ -92,7 +92,7 @@ internal static class NativeScriptOperationRunner
             LocalizationService.Get("Tweaks.Script.Verifying"),
             90);
         status?.Invoke(
-            success ? TweakOperationStage.Succeeded : TweakOperationStage.Failed,
+            success ? TweakOperationStage.Completed : TweakOperationStage.Failed,
             LocalizationService.Get(success
                 ? "Tweaks.Script.Succeeded" : "Tweaks.Script.Failed"),
             success ? 100 : 0);

@@ -93,7 +93,7 @@ namespace WinOneShot
                     downloadProgress,
                     cancellationToken);
                 status?.Invoke(
-                    succeeded ? TweakOperationStage.Succeeded : TweakOperationStage.Failed,
+                    succeeded ? TweakOperationStage.Completed : TweakOperationStage.Failed,
                     Localization.LocalizationService.Get(
                         succeeded ? "Tweaks.Action.SucceededStatus" : "Tweaks.Action.FailedStatus"),
                     succeeded ? 100 : 0);
@@ -146,7 +146,7 @@ namespace WinOneShot
                     90);
                 var succeeded = result == UltimatePerformanceExecutionResult.Succeeded;
                 status?.Invoke(
-                    succeeded ? TweakOperationStage.Succeeded : TweakOperationStage.Failed,
+                    succeeded ? TweakOperationStage.Completed : TweakOperationStage.Failed,
                     Localization.LocalizationService.Get(
                         succeeded ? "Tweaks.Action.SucceededStatus" : "Tweaks.Action.FailedStatus"),
                     succeeded ? 100 : 0);

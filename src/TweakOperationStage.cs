@@ -1,9 +1,8 @@
 namespace WinOneShot;
 
 /// <summary>
-/// The stages of a Tweaks operation. The coordinator, the script runner, the action executor and
-/// the Tweaks view spell some stages differently; the spellings that mean the same stage share a
-/// value, so that TweakOperationSnapshot.IsTerminal ends the operation whichever one is reported.
+/// The stages of a Tweaks operation, as reported by the script runner, the action executor and
+/// the Tweaks view; TweakOperationSnapshot.IsTerminal decides which of them end the operation.
 /// </summary>
 internal enum TweakOperationStage
 {
@@ -12,17 +11,10 @@ internal enum TweakOperationStage
     Running,
     Verifying,
     Completed,
-    Complete = Completed,
-
-    /// <summary>An action or script that finished well; the same end as Completed.</summary>
-    Succeeded = Completed,
-
-    CompleteWithoutUndo,
 
     /// <summary>A batch that ended while its disk cleanup goes on in the background.</summary>
-    Backup = CompleteWithoutUndo,
+    CompletedWithBackgroundCleanup,
 
     Canceled,
-    Cancelled = Canceled,
     Failed
 }

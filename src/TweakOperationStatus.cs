@@ -12,17 +12,17 @@ internal sealed record TweakOperationSnapshot(
     /// <summary>
     /// Any of these four stages ends the operation and lets TryStart accept a new one.
     /// </summary>
-    public bool IsTerminal => Stage is TweakOperationStage.Complete
+    public bool IsTerminal => Stage is TweakOperationStage.Completed
         or TweakOperationStage.Failed
-        or TweakOperationStage.CompleteWithoutUndo
-        or TweakOperationStage.Cancelled;
+        or TweakOperationStage.CompletedWithBackgroundCleanup
+        or TweakOperationStage.Canceled;
 
     /// <summary>
-    /// Cancelled and Failed are terminal but keep the progress display so the outcome stays
+    /// Canceled and Failed are terminal but keep the progress display so the outcome stays
     /// visible.
     /// </summary>
-    public bool ShouldDismissProgress => Stage is TweakOperationStage.Complete
-        or TweakOperationStage.CompleteWithoutUndo;
+    public bool ShouldDismissProgress => Stage is TweakOperationStage.Completed
+        or TweakOperationStage.CompletedWithBackgroundCleanup;
 }
 
 /// <summary>

@@ -2551,7 +2551,7 @@ namespace WinOneShot.Views
                             completedWithFailures
                                 ? TweakOperationStage.Failed
                                 : continuesInBackground
-                                    ? TweakOperationStage.Backup
+                                    ? TweakOperationStage.CompletedWithBackgroundCleanup
                                     : TweakOperationStage.Completed,
                             completionMessage,
                             100);

@@ -103,9 +103,8 @@ public class ScriptRunnerTests
         var status = new TweakOperationStatus();
         TweakOperationStage[] terminal =
         [
-            TweakOperationStage.Completed, TweakOperationStage.Complete, TweakOperationStage.Succeeded,
-            TweakOperationStage.Canceled, TweakOperationStage.Cancelled, TweakOperationStage.Failed,
-            TweakOperationStage.Backup
+            TweakOperationStage.Completed, TweakOperationStage.Canceled, TweakOperationStage.Failed,
+            TweakOperationStage.CompletedWithBackgroundCleanup
         ];
 
         foreach (TweakOperationStage stage in terminal)
